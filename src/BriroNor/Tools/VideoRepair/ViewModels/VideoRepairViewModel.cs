@@ -57,6 +57,7 @@ public sealed partial class VideoRepairViewModel : ToolShellViewModel
     [ObservableProperty] private string _warningText = "";
     [ObservableProperty] private bool _resultLimited;
     [ObservableProperty] private string _resultLimitText = "";
+    [ObservableProperty] private string _resultNote = "";
     public ObservableCollection<TrackLine> ResultTracks { get; } = [];
 
     private CancellationTokenSource? _cts;
@@ -136,6 +137,7 @@ public sealed partial class VideoRepairViewModel : ToolShellViewModel
 
         // A reference chosen for an earlier video must not carry over to this one.
         ClearReference();
+        GoToSaveCommand.NotifyCanExecuteChanged();
         Step = VideoStep.Diagnosis;
     }
 
@@ -347,6 +349,7 @@ public sealed partial class VideoRepairViewModel : ToolShellViewModel
             ResultTracks.Add(Line(t));
         }
         WarningText = string.Join(Environment.NewLine, r.Warnings);
+        ResultNote = "Saved as " + r.OutputPath;
 
         // The demo notice appears only when the repairer reports seconds it left out.
         ResultLimited = r.SecondsLeftOut > 0;

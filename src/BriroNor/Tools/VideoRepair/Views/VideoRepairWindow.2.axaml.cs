@@ -24,9 +24,6 @@ public partial class VideoRepairWindow : Window
     private static readonly IBrush ErrorBrush = new ImmutableSolidColorBrush(0xFFB42318);
     private static readonly IBrush ErrorBackground = new ImmutableSolidColorBrush(0xFFFEF3F2);
 
-    public VideoRepairWindow()
-        => InitializeComponent();
-
     private void InitializeComponent()
     {
         Width = 1180;
@@ -62,9 +59,9 @@ public partial class VideoRepairWindow : Window
     // ---------- screen 1: pick or drop the damaged video ----------
     private Control BuildChooseScreen(NameScope names)
     {
-        // Bound to ChooseStepLabel, while the later screens bind Wizard.CurrentStep.Label.
+        // Bound to the current step's label, as on the later screens.
         var eyebrow = WithBinding(new TextBlock { Classes = { "eyebrow" } },
-            TextBlock.TextProperty, "ChooseStepLabel");
+            TextBlock.TextProperty, "Wizard.CurrentStep.Label");
 
         var chooseButton = new Button
         {
@@ -127,7 +124,7 @@ public partial class VideoRepairWindow : Window
         // The banner width cap stays under the page width. The 760 message plus an 18 icon, 10
         // spacing and 28 of padding gives 816, which fits within 860. On the output screen the
         // same sum is 680 + 56 = 736, under 780.
-        return Page("IsChooseScreen", 860,
+        return Page("IsSelect", 860,
             eyebrow,
             new TextBlock { Classes = { "h1" }, Text = "Which video does not play?" },
             new TextBlock
@@ -138,7 +135,7 @@ public partial class VideoRepairWindow : Window
                 Text = "Choose an MP4 or MOV video that will not open, stops early or shows an error: a file cut short while copying or downloading, or a recording stopped by an empty battery, a crash or a removed card. The video is only read, never changed.",
             },
             dropZone,
-            ErrorBanner("ChooseError", 760),
+            ErrorBanner("SelectError", 760),
             new WrapPanel
             {
                 Margin = new Thickness(0, 14, 0, 0),
@@ -156,7 +153,7 @@ public partial class VideoRepairWindow : Window
     // ---------- checking the chosen video ----------
     private Control BuildCheckingScreen()
     {
-        // Fixed width, so a long FileName is cut with an ellipsis instead of widening the panel.
+        // Fixed width, so a long VideoName is cut with an ellipsis instead of widening the panel.
         var panel = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -171,7 +168,7 @@ public partial class VideoRepairWindow : Window
                     Classes = { "h2" },
                     HorizontalAlignment = HorizontalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                }, TextBlock.TextProperty, "FileName"),
+                }, TextBlock.TextProperty, "VideoName"),
                 new ProgressBar
                 {
                     IsIndeterminate = true,
@@ -208,13 +205,13 @@ public partial class VideoRepairWindow : Window
                     FontWeight = FontWeight.SemiBold,
                     FontSize = 15,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                }, TextBlock.TextProperty, "FileName"),
+                }, TextBlock.TextProperty, "VideoName"),
                 WithBinding(new TextBlock
                 {
                     Classes = { "muted" },
                     FontSize = 12,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                }, TextBlock.TextProperty, "FileDetails"),
+                }, TextBlock.TextProperty, "VideoInfo"),
             },
         };
         // Column 1 of the Auto,* grid. The badge stays in column 0 by default.
@@ -238,10 +235,10 @@ public partial class VideoRepairWindow : Window
                         TextWrapping = TextWrapping.Wrap,
                         FontSize = 14,
                         LineHeight = 21,
-                    }, TextBlock.TextProperty, "DiagnosisText"),
+                    }, TextBlock.TextProperty, "ProblemText"),
                     WithBinding(new ItemsControl
                     {
-                        ItemTemplate = new FuncDataTemplate<TrackLine>((line, _) => BuildTrackLine(line)),
+                        ItemTemplate = CreateTrackLineTemplate(),
                     }, ItemsControl.ItemsSourceProperty, "Tracks"),
                 },
             },
@@ -296,7 +293,7 @@ public partial class VideoRepairWindow : Window
                                 VerticalAlignment = VerticalAlignment.Center,
                                 TextTrimming = TextTrimming.CharacterEllipsis,
                                 MaxWidth = 520,
-                            }, TextBlock.TextProperty, "ReferenceFileName"),
+                            }, TextBlock.TextProperty, "ReferenceInfo"),
                         },
                     },
                     referenceError,
@@ -308,13 +305,13 @@ public partial class VideoRepairWindow : Window
         {
             Classes = { "primary" },
             Content = IconLabel("IconRepair", "Next: repair"),
-        }, Button.CommandProperty, "NextCommand");
+        }, Button.CommandProperty, "GoToSaveCommand");
 
-        return Page("IsDetailsScreen", 820,
+        return Page("IsDiagnosis", 820,
             WithBinding(new TextBlock { Classes = { "eyebrow" } },
                 TextBlock.TextProperty, "Wizard.CurrentStep.Label"),
             WithBinding(new TextBlock { Classes = { "h1" } },
-                TextBlock.TextProperty, "DiagnosisTitle"),
+                TextBlock.TextProperty, "ProblemTitle"),
             fileCard,
             referenceCard,
             new StackPanel
@@ -362,7 +359,7 @@ public partial class VideoRepairWindow : Window
                         FontWeight = FontWeight.SemiBold,
                         Margin = new Thickness(0, 6, 0, 0),
                     },
-                    WithBinding(new TextBox(), TextBox.TextProperty, "OutputFileName"),
+                    WithBinding(new TextBox(), TextBox.TextProperty, "OutputName"),
                     new TextBlock
                     {
                         Classes = { "muted" },
@@ -420,13 +417,13 @@ public partial class VideoRepairWindow : Window
             Content = "Repair video",
         }, Button.CommandProperty, "RepairCommand");
 
-        return Page("IsOutputScreen", 780,
+        return Page("IsSave", 780,
             WithBinding(new TextBlock { Classes = { "eyebrow" } },
                 TextBlock.TextProperty, "Wizard.CurrentStep.Label"),
             new TextBlock { Classes = { "h1" }, Text = "Where should the repaired video be saved?" },
             settings,
             notice,
-            ErrorBanner("OutputError", 680),
+            ErrorBanner("SaveError", 680),
             new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -465,22 +462,22 @@ public partial class VideoRepairWindow : Window
                 {
                     Height = 10,
                     CornerRadius = new CornerRadius(5),
-                }, ProgressBar.ValueProperty, "ProgressPercent"),
+                }, ProgressBar.ValueProperty, "WorkPercent"),
                 WithBinding(new TextBlock
                 {
                     HorizontalAlignment = HorizontalAlignment.Center,
                     FontSize = 15,
-                }, TextBlock.TextProperty, "StatusText"),
+                }, TextBlock.TextProperty, "WorkStatus"),
                 WithBinding(new TextBlock
                 {
                     Classes = { "muted" },
                     HorizontalAlignment = HorizontalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                }, TextBlock.TextProperty, "FileName"),
+                }, TextBlock.TextProperty, "VideoName"),
                 stop,
             },
         };
-        return WithBinding(panel, Visual.IsVisibleProperty, "IsRepairing");
+        return WithBinding(panel, Visual.IsVisibleProperty, "IsWorking");
     }
 
     // ---------- done ----------
@@ -513,10 +510,10 @@ public partial class VideoRepairWindow : Window
                         TextWrapping = TextWrapping.Wrap,
                         FontSize = 14.5,
                         LineHeight = 22,
-                    }, TextBlock.TextProperty, "ResultSummary"),
+                    }, TextBlock.TextProperty, "ResultText"),
                     WithBinding(new ItemsControl
                     {
-                        ItemTemplate = new FuncDataTemplate<TrackLine>((line, _) => BuildResultTrackLine(line)),
+                        ItemTemplate = CreateTrackLineTemplate(),
                     }, ItemsControl.ItemsSourceProperty, "ResultTracks"),
                     WithBinding(new TextBlock
                     {
@@ -536,8 +533,8 @@ public partial class VideoRepairWindow : Window
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(14, 10, 14, 10),
             Child = WithBinding(new TextBlock { TextWrapping = TextWrapping.Wrap },
-                TextBlock.TextProperty, "HealthWarning"),
-        }, Visual.IsVisibleProperty, "HealthWarning", StringConverters.IsNotNullOrEmpty);
+                TextBlock.TextProperty, "WarningText"),
+        }, Visual.IsVisibleProperty, "WarningText", StringConverters.IsNotNullOrEmpty);
 
         var buy = BuyButton();
         Grid.SetColumn(buy, 1);
@@ -556,14 +553,14 @@ public partial class VideoRepairWindow : Window
                     {
                         TextWrapping = TextWrapping.Wrap,
                         VerticalAlignment = VerticalAlignment.Center,
-                    }, TextBlock.TextProperty, "TrialResultText"),
+                    }, TextBlock.TextProperty, "ResultLimitText"),
                     buy,
                 },
             },
         };
         UseResource(trial, Border.BackgroundProperty, "AccentSoftBrush");
-        // Only visibility is bound here. The text comes from TrialResultText on the child.
-        WithBinding(trial, Visual.IsVisibleProperty, "ShowTrialResult");
+        // Only visibility is bound here. The text comes from ResultLimitText on the child.
+        WithBinding(trial, Visual.IsVisibleProperty, "ResultLimited");
 
         var saveReport = new Button
         {
@@ -588,7 +585,7 @@ public partial class VideoRepairWindow : Window
                     {
                         Classes = { "primary" },
                         Content = IconLabel("IconPlay", "Play video"),
-                    }, Button.CommandProperty, "PlayCommand"),
+                    }, Button.CommandProperty, "PlayVideoCommand"),
                     WithBinding(new Button
                     {
                         Classes = { "secondary" },
@@ -599,7 +596,7 @@ public partial class VideoRepairWindow : Window
                     {
                         Classes = { "secondary" },
                         Content = "Repair another",
-                    }, Button.CommandProperty, "RepairAnotherCommand"),
+                    }, Button.CommandProperty, "StartOverCommand"),
                 },
             });
     }

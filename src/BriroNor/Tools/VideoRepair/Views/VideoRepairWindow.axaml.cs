@@ -27,6 +27,11 @@ public partial class VideoRepairWindow : Window
     /// </summary>
     private VideoRepairViewModel Vm => (VideoRepairViewModel)DataContext!;
 
+    /// <summary>
+    /// The drop zone that the window built in code registers in its name scope.
+    /// </summary>
+    private Border DropZone => this.FindControl<Border>("DropZone")!;
+
 
     /// <summary>
     /// Initializes a new <see cref="VideoRepairWindow"/>.
