@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using Avalonia.Headless.XUnit;
 using BriroNor.Core.Licensing;
 using BriroNor.Tools.VideoRepair;
@@ -162,6 +163,33 @@ public sealed class VideoRepairViewModelTests
         Assert.True(vm.Licensing.DemoUsedUp);
         Assert.False(vm.RepairCommand.CanExecute(null));
         Assert.Equal("The 3 free repairs are used up.", vm.TrialNotice.Title);
+    }
+
+    [AvaloniaFact]
+    public async Task Stop_ReturnsToSaveScreen_AndKeepsNoFile()
+    {
+        var vm = NewViewModel();
+        // A recording whose mdat runs to the end of the file, with noise after its frames: the search
+        // for frames lasts long enough to be stopped.
+        var recording = Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4");
+        var bytes = File.ReadAllBytes(recording);
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(bytes.AsSpan().IndexOf("mdat"u8) - 4), 0);
+        var noise = new byte[16 << 20];
+        new Random(1).NextBytes(noise);
+        File.WriteAllBytes(recording, [.. bytes, .. noise]);
+        await vm.OpenVideoAsync(recording);
+        await vm.SetReferenceAsync(Clips.Path("h264-faststart.mp4"));
+        vm.GoToSaveCommand.Execute(null);
+
+        var repair = vm.RepairCommand.ExecuteAsync(null);
+        Assert.True(vm.IsWorking);
+        vm.StopCommand.Execute(null);
+        await repair;
+
+        Assert.True(vm.IsSave);
+        Assert.Equal("Stopped. No file was kept.", vm.SaveError);
+        Assert.False(File.Exists(vm.OutputPath));
+        Assert.Equal("3 of 3 free repairs left.", vm.Licensing.FreeSavesText);
     }
 
     [AvaloniaFact]
