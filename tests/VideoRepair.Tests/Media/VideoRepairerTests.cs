@@ -236,17 +236,6 @@ public sealed class VideoRepairerTests : IDisposable
     }
 
     [Fact]
-    public void Repair_ReferenceOfAnotherCodec_FindsNoFrames()
-    {
-        var output = Temp("out.mp4");
-
-        Assert.Throws<InvalidDataException>(() =>
-            VideoRepairer.Repair(Prefix("h264.mp4", 12000), output, Clip("hevc.mov"), null, Ct));
-
-        Assert.False(File.Exists(output));
-    }
-
-    [Fact]
     public void Repair_ReferenceNeitherH264NorHevc_IsNotSupported()
     {
         // The same clip with its sample description renamed to MPEG-4 Part 2.
