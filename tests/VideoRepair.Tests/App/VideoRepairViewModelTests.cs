@@ -21,6 +21,17 @@ public sealed class VideoRepairViewModelTests
         return new VideoRepairViewModel(Branding.Load(VideoTool.Info), new TrialCounter("video", counter));
     }
 
+    /// <summary>Opens a recording whose index is missing, chooses the working video and goes on to
+    /// the save screen.</summary>
+    private async Task<VideoRepairViewModel> SaveScreenFor(string recording, string reference)
+    {
+        var vm = NewViewModel();
+        await vm.OpenVideoAsync(recording);
+        await vm.SetReferenceAsync(Clips.Path(reference));
+        vm.GoToSaveCommand.Execute(null);
+        return vm;
+    }
+
     [AvaloniaFact]
     public async Task CutShortVideo_IsChecked_Repaired_Reported_AndStartedOver()
     {
@@ -114,10 +125,7 @@ public sealed class VideoRepairViewModelTests
     [AvaloniaFact]
     public async Task MissingIndex_IsRebuilt_WithTheSoundWarning()
     {
-        var vm = NewViewModel();
-        await vm.OpenVideoAsync(Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4"));
-        await vm.SetReferenceAsync(Clips.Path("h264-faststart.mp4"));
-        vm.GoToSaveCommand.Execute(null);
+        var vm = await SaveScreenFor(Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4"), "h264-faststart.mp4");
 
         await vm.RepairCommand.ExecuteAsync(null);
 
@@ -130,10 +138,7 @@ public sealed class VideoRepairViewModelTests
     [AvaloniaFact]
     public async Task ReferenceOfTheOtherCodec_EndsOnSaveScreen_WithNoFile()
     {
-        var vm = NewViewModel();
-        await vm.OpenVideoAsync(Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4"));
-        await vm.SetReferenceAsync(Clips.Path("hevc.mov"));
-        vm.GoToSaveCommand.Execute(null);
+        var vm = await SaveScreenFor(Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4"), "hevc.mov");
 
         await vm.RepairCommand.ExecuteAsync(null);
 
@@ -168,7 +173,6 @@ public sealed class VideoRepairViewModelTests
     [AvaloniaFact]
     public async Task Stop_ReturnsToSaveScreen_AndKeepsNoFile()
     {
-        var vm = NewViewModel();
         // A recording whose mdat runs to the end of the file, with noise after its frames: the search
         // for frames lasts long enough to be stopped.
         var recording = Clips.Cut("h264.mp4", 0.7, _folder, "clip.mp4");
@@ -177,9 +181,7 @@ public sealed class VideoRepairViewModelTests
         var noise = new byte[16 << 20];
         new Random(1).NextBytes(noise);
         File.WriteAllBytes(recording, [.. bytes, .. noise]);
-        await vm.OpenVideoAsync(recording);
-        await vm.SetReferenceAsync(Clips.Path("h264-faststart.mp4"));
-        vm.GoToSaveCommand.Execute(null);
+        var vm = await SaveScreenFor(recording, "h264-faststart.mp4");
 
         var repair = vm.RepairCommand.ExecuteAsync(null);
         Assert.True(vm.IsWorking);
