@@ -37,9 +37,12 @@ public sealed class VideoRepairViewModelTests
     {
         var vm = NewViewModel();
         var cut = Clips.Cut("h264-faststart.mp4", 0.6, _folder, "clip.mp4");
+        var nextRechecked = false;
+        vm.GoToSaveCommand.CanExecuteChanged += (_, _) => nextRechecked = true;
 
         await vm.OpenVideoAsync(cut);
         Assert.True(vm.IsDiagnosis);
+        Assert.True(nextRechecked);
         Assert.Equal("Check", vm.Wizard.CurrentStep.Name);
         Assert.Equal("The video was cut short", vm.ProblemTitle);
         Assert.Matches(@"^H\.264 · \d+ × \d+ · \d+:\d\d · [\d,]+ of [\d,]+ frames in the file$",

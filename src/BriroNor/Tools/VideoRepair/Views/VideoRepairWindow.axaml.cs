@@ -162,7 +162,15 @@ public partial class VideoRepairWindow : Window
         // A null file means the save dialog was cancelled, and nothing is written.
         if (file?.TryGetLocalPath() is { } path)
         {
-            await File.WriteAllTextAsync(path, this.Vm.BuildReport());
+            try
+            {
+                await File.WriteAllTextAsync(path, this.Vm.BuildReport());
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // A failed write is shown under the result instead of ending the program.
+                this.Vm.ResultNote = "The report could not be saved: " + ex.Message;
+            }
         }
     }
 
