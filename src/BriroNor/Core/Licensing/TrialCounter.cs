@@ -11,7 +11,8 @@ public sealed class TrialCounter
     public TrialCounter(string toolId, string? file = null)
     {
         _file = file ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create),
             "BriroNor", toolId + ".trial");
     }
 
