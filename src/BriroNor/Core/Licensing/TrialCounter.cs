@@ -12,7 +12,7 @@ public sealed class TrialCounter
     {
         _file = file ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
-                Environment.SpecialFolderOption.Create),
+                Environment.SpecialFolderOption.DoNotVerify),
             "BriroNor", toolId + ".trial");
     }
 
