@@ -353,7 +353,7 @@ public sealed partial class VideoRepairViewModel : ToolShellViewModel
 
         // The demo notice appears only when the repairer reports seconds it left out.
         ResultLimited = r.SecondsLeftOut > 0;
-        ResultLimitText = $"Free demo: the first {30} seconds were repaired; "
+        ResultLimitText = $"Free demo: the first {VideoTool.DemoSeconds} seconds were repaired; "
             + $"{Format.Duration(TimeSpan.FromSeconds(r.SecondsLeftOut))} more can be recovered. " + Licensing.FreeSavesText
             + " Buy the full version to repair the whole video.";
     }
