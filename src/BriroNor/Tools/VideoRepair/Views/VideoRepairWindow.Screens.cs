@@ -115,7 +115,7 @@ public partial class VideoRepairWindow : Window
                 },
             },
         };
-        // Only the drop zone accepts drops. A file dropped elsewhere in the window is not taken.
+        // The window allows drops as well, and its drop handler takes a file dropped anywhere on it.
         DragDrop.SetAllowDrop(dropZone, true);
         // Registered by name so the drop zone can be looked up through the window's name scope.
         // The Name property alone does not add it to the scope created here.
